@@ -33,7 +33,7 @@ namespace Torritix.Services.PHome.Connectors
 
         #region ConnectorFactory Implementation
 
-        public OmeConnector CreateInstance()
+        public static OmeConnector CreateInstance()
         {
             // The first call creates the connector and every later call returns that same object.
             return instance ?? (instance = new OmeConnector());

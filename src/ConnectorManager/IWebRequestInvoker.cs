@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace Torritix.Services.Ph.Ome.ConnectorManager
+{
+    public interface IWebRequestInvoker
+    {
+        string MakeWebRequest(string webRequestEndPoint, string webRequestResource, NetworkCredential systemCredential, bool byPassUnauthorisedError = false);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Torritix.Services.PHome.Log
+{
+    public enum LogLevel
+    {
+        INFO,
+        DEBUG,
+        ERROR,
+        Critical,
+        Warning
+    }
+}
