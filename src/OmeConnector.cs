@@ -156,11 +156,10 @@ namespace Torritix.Services.PHome.Connectors
                     if (!string.IsNullOrEmpty(phoneHomeAssetsResult.SystemId))
                     {
                         var serviceTag = 0;
-                        // If parsing fails, serviceTag stays 0, so a non-numeric value or one
-                        // beyond the int range becomes "0".
-                        int.TryParse(phoneHomeAssetsResult.SystemId, out serviceTag);
+                        // A non-numeric value or one beyond the int range is kept as it is.
                         // The numeric id is rewritten in uppercase hex, so "255" becomes "FF".
-                        phoneHomeAssetsResult.SystemId = serviceTag.ToString("X");
+                        if (int.TryParse(phoneHomeAssetsResult.SystemId, out serviceTag))
+                            phoneHomeAssetsResult.SystemId = serviceTag.ToString("X");
                     }
                 }
 
@@ -236,6 +235,7 @@ namespace Torritix.Services.PHome.Connectors
                     if (httpResponse != null && httpResponse.StatusCode == HttpStatusCode.Unauthorized)
                     {
                         logger.LogEvent(GetType().Name, LogLevel.ERROR, "Incorrect System Credentials provided");
+                        httpResponse.Close();
                         return SystemCredentialUserType.None;
                     }
                 }

@@ -359,29 +359,20 @@ namespace Torritix.Services.PHome.Connectors
             if (sslPolicyErrors == SslPolicyErrors.None)
                 return true;
 
-            // The self-generated certificate is adequate, only the Root CA that signed it is not recognized by the default policy.
-            // A certificate that is self-signed will have its subject name and issuer name equal to each other.
+            // A chain error is accepted only where every chain status is NoError; a self-signed
+            // certificate whose root the machine does not trust is refused.
 
             bool isCertificateTrusted = true;
             if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors) != 0)
             {
-                // Look for a case where this is otherwise the only error and the certificate is self-signed.
                 if (chain != null && chain.ChainStatus != null)
                 {
                     foreach (var status in chain.ChainStatus)
                     {
-                        if ((certificate.Subject == certificate.Issuer) &&
-                            (status.Status == X509ChainStatusFlags.UntrustedRoot))
+                        if (status.Status != X509ChainStatusFlags.NoError)
                         {
-                            continue;
-                        }
-                        else
-                        {
-                            if (status.Status != X509ChainStatusFlags.NoError)
-                            {
-                                isCertificateTrusted = false;
-                                break;
-                            }
+                            isCertificateTrusted = false;
+                            break;
                         }
                     }
                 }

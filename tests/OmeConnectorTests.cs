@@ -2,8 +2,13 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
 using ConsoleRestService;
 using Torritix.Services.PHome.Connectors;
 using Torritix.Services.PHome.Connectors.RestCustomExceptions;
@@ -76,6 +81,41 @@ namespace Torritix.Services.PHome.Connectors.Tests
         {
             Assert.Equal((SystemCredentialUserType)3, connector.GetSystemCredentialUserType(User, Secure(Password)));
             Assert.Equal(SystemCredentialUserType.None, connector.GetSystemCredentialUserType(User, Secure("wrong")));
+        }
+
+        [Fact]
+        public void CredentialCheckRefusesAServerWhoseSelfSignedCertificateIsNotTrusted()
+        {
+            // An HTTPS server on this machine with its own self-signed certificate, answering every request.
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            CertificateRequest request = new CertificateRequest("CN=localhost", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
+            names.AddDnsName("localhost");
+            request.CertificateExtensions.Add(names.Build());
+            X509Certificate2 certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            Task.Run(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                using (SslStream tls = new SslStream(client.GetStream()))
+                {
+                    tls.AuthenticateAsServer(certificate);
+                    tls.Read(new byte[4096], 0, 4096);
+                    string body = "<GetCurrentUserResponse><GetCurrentUserResult><UserType>3</UserType></GetCurrentUserResult></GetCurrentUserResponse>";
+                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/xml\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n" + body);
+                    tls.Write(reply, 0, reply.Length);
+                }
+            });
+            connector.WebRequestEndPoint = "https://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/api";
+
+            try
+            {
+                Assert.Throws<WebException>(() => connector.GetSystemCredentialUserType(User, Secure(Password)));
+            }
+            finally
+            {
+                listener.Stop();
+            }
         }
 
         [Fact]
