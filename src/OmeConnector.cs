@@ -65,7 +65,7 @@ namespace Torritix.Services.PHome.Connectors
                 // type with value 3 becomes "Devices/TableInventory/3".
                 var inventoryAsIndex = Convert.ToString(Convert.ToInt32(inventoryType));
                 var response = wbRequestInvoker.MakeWebRequest(_restEndPoint,
-                    "Devices/TableInventory/" + inventoryAsIndex, _systemCredential);
+                    RestResources.Inventory + "/" + inventoryAsIndex, _systemCredential);
 
                 return response;
             }
@@ -83,7 +83,7 @@ namespace Torritix.Services.PHome.Connectors
         {
             try
             {
-                var response = wbRequestInvoker.MakeWebRequest(_restEndPoint, "Alerts/LastAlertId",
+                var response = wbRequestInvoker.MakeWebRequest(_restEndPoint, RestResources.LastAlertId,
                     _systemCredential);
                 var lastEventId = wbRequestProcessor.ConvertLastAlertIdResponse(response);
                 logger.LogEvent(typeof (OmeConnector).Name, LogLevel.DEBUG, $"Returning Last Event Id  {lastEventId} ");
@@ -100,7 +100,7 @@ namespace Torritix.Services.PHome.Connectors
             try
             {
                 var response = wbRequestInvoker.MakeWebRequest(_restEndPoint,
-                    "UserPermissions/" + securityIdentifier, _systemCredential);
+                    RestResources.UserPermissions + "/" + securityIdentifier, _systemCredential);
                 var userPrivileges = wbRequestProcessor.ConvertUserPermissionResponse(response);
                 return userPrivileges;
             }
@@ -120,9 +120,9 @@ namespace Torritix.Services.PHome.Connectors
                 // fetched.
                 if (startAfterEventId.HasValue)
                     webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint,
-                        "AlertsSince/" + Convert.ToString(startAfterEventId), _systemCredential);
+                        RestResources.AlertsSince + "/" + Convert.ToString(startAfterEventId), _systemCredential);
                 else
-                    webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, "Alerts", _systemCredential);
+                    webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, RestResources.AllAlerts, _systemCredential);
 
                 var solutionResult = wbRequestProcessor.ConvertAlertsResponseToPhomeAlerts(webResponse);
 
@@ -145,7 +145,7 @@ namespace Torritix.Services.PHome.Connectors
         {
             try
             {
-                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, "Devices", _systemCredential);
+                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, RestResources.Devices, _systemCredential);
 
                 var solutionResult = wbRequestProcessor.ConvertDeviceResponseToPhomeAssets(webResponse);
 
@@ -176,7 +176,7 @@ namespace Torritix.Services.PHome.Connectors
             try
             {
                 var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint,
-                    "Devices/" + deviceId + "/Agents", _systemCredential);
+                    RestResources.Devices + "/" + deviceId + "/" + RestResources.Agents, _systemCredential);
                 var agentId = wbRequestProcessor.ConvertAgentResponseToAgentId(webResponse);
                 return agentId;
             }
@@ -200,7 +200,7 @@ namespace Torritix.Services.PHome.Connectors
             try
             {
                 var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint,
-                    "Devices/" + deviceId + "/Agents", _systemCredential);
+                    RestResources.Devices + "/" + deviceId + "/" + RestResources.Agents, _systemCredential);
                 var agentIdList = wbRequestProcessor.ConvertAgentResponseToListOfAgentId(webResponse);
                 return agentIdList;
             }
@@ -218,7 +218,7 @@ namespace Torritix.Services.PHome.Connectors
             {
                 // The credentials passed in are checked, not the stored system credential.
                 var netCredentials = new NetworkCredential(sysUserName, sysPassword);
-                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, "CurrentUser", netCredentials, true);
+                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, RestResources.CurrentUser, netCredentials, true);
                 var sysCredentialsType = wbRequestProcessor.ConvertCurrentUserResponseToSysCredsType(webResponse);
 
                 return sysCredentialsType;
@@ -247,7 +247,7 @@ namespace Torritix.Services.PHome.Connectors
         {
             try
             {
-                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, "Devices/" + deviceId,
+                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, RestResources.Devices + "/" + deviceId,
                     _systemCredential);
                 var ipAddress = wbRequestProcessor.ConvertNicResponseToIpAddress(webResponse);
                 return ipAddress;
@@ -263,7 +263,7 @@ namespace Torritix.Services.PHome.Connectors
         {
             try
             {
-                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, "Devices/" + deviceId, _systemCredential);
+                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, RestResources.Devices + "/" + deviceId, _systemCredential);
                 var switchSerialNumberInfo = wbRequestProcessor.ConvertSwitchInfosResponseToSwitchDeviceSerialNumber(webResponse);
                 // Each entry is stamped with the requested device id so callers can tie the
                 // serials back to the device.
@@ -285,7 +285,7 @@ namespace Torritix.Services.PHome.Connectors
         {
             try
             {
-                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, "Devices/" + deviceId, _systemCredential);
+                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, RestResources.Devices + "/" + deviceId, _systemCredential);
                 var enclosures = wbRequestProcessor.ConvertEnclosuresResponseToEnclosures(webResponse);
 
                 return enclosures;
@@ -303,7 +303,7 @@ namespace Torritix.Services.PHome.Connectors
         {
             try
             {
-                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, "Devices/" + deviceId+"/EQLPingableIP", _systemCredential);
+                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, RestResources.Devices + "/" + deviceId+"/EQLPingableIP", _systemCredential);
                 var ipAddress = wbRequestProcessor.ConvertPingableIpResponseToIpAddress(webResponse);
 
                 return ipAddress;
@@ -321,7 +321,7 @@ namespace Torritix.Services.PHome.Connectors
         {
             try
             {
-                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, "Devices/" + deviceId+"/Agents", _systemCredential);
+                var webResponse = wbRequestInvoker.MakeWebRequest(_restEndPoint, RestResources.Devices + "/" + deviceId + "/" + RestResources.Agents, _systemCredential);
                 var supported = wbRequestProcessor.ConvertAgentResponseToSupportedIdracVersion(webResponse);
 
                 return supported;
