@@ -172,7 +172,7 @@ namespace Torritix.Services.PHome.Connectors
                 string ntDomain = ntDomainName.Substring(0, indexOfSlash);
                 if (ntDomain != ".")
                 {
-                    systemCredential.Domain = ntDomainName.Substring(0, indexOfSlash);
+                    systemCredential.Domain = ntDomain;
                 }
                 systemCredential.UserName = ntDomainName.Substring(indexOfSlash + 1);
             }
@@ -275,14 +275,13 @@ namespace Torritix.Services.PHome.Connectors
         {
             try
             {
-                string fileName = RestErrorFile;
                 XmlDocument doc = new XmlDocument();
-                XmlTextWriter writer = new XmlTextWriter(fileName, Encoding.UTF8);
+                XmlTextWriter writer = new XmlTextWriter(RestErrorFile, Encoding.UTF8);
                 writer.Formatting = Formatting.Indented;
                 writer.WriteProcessingInstruction("xml", "version='1.0' encoding='UTF-8'");
                 writer.WriteStartElement("RestErrors");
                 writer.Close();
-                doc.Load(fileName);
+                doc.Load(RestErrorFile);
                 XmlNode root = doc.DocumentElement;
 
                 XmlElement UnauthorsiedAttempts = doc.CreateElement("UnauthorsiedAttempts");
@@ -307,7 +306,7 @@ namespace Torritix.Services.PHome.Connectors
                 OtherRestErrorTimestamp.InnerText = string.Empty;
                 root.AppendChild(OtherRestErrorNotificationTimestamp);
                 OtherRestErrorNotificationTimestamp.InnerText = string.Empty;
-                doc.Save(fileName);
+                doc.Save(RestErrorFile);
             }
             catch (Exception)
             {
@@ -337,7 +336,7 @@ namespace Torritix.Services.PHome.Connectors
         /// <param name="nodeValue"></param>
         private static void AddToRestErrorNode(string nodeName, string nodeValue)
         {
-            /* a dedicated SyncFlag Object is used for the lock so that unrelated threads do not share it */
+            /* a dedicated RestErrorFileLock object is used for the lock so that unrelated threads do not share it */
 
             lock (RestErrorFileLock)
             {
@@ -410,7 +409,7 @@ namespace Torritix.Services.PHome.Connectors
         {
             try
             {
-                XDocument doc = XDocument.Parse(response);
+                XDocument.Parse(response);
                 return true;
             }
             catch
