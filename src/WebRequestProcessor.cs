@@ -191,16 +191,16 @@ namespace Torritix.Services.PHome.Connectors
                 {
                     // Only the first GetCurrentUserResult with a non-empty UserType decides the
                     // result; later ones are never read.
-                    XElement userPerms = element.Element("UserType");
-                    if (userPerms != null)
+                    XElement userType = element.Element("UserType");
+                    if (userType != null)
                     {
-                        if (!string.IsNullOrEmpty(userPerms.Value.Trim()))
+                        if (!string.IsNullOrEmpty(userType.Value.Trim()))
                         {
                             try
                             {
                                 // The parse ignores case and also accepts a numeric string, even
                                 // one that is not a defined member.
-                                SystemCredentialUserType result = (SystemCredentialUserType)Enum.Parse(typeof(SystemCredentialUserType), userPerms.Value.Trim(), true);
+                                SystemCredentialUserType result = (SystemCredentialUserType)Enum.Parse(typeof(SystemCredentialUserType), userType.Value.Trim(), true);
                                 return result;
                             }
                             catch (Exception ex)
@@ -421,8 +421,8 @@ namespace Torritix.Services.PHome.Connectors
             if (!string.IsNullOrEmpty(webResponse))
             {
                 XDocument result = ParseXml(webResponse);
-                IEnumerable<XElement> serialNumberElements = result.Descendants().Elements("Enclosures").Elements("Enclosure");
-                foreach (XElement element in serialNumberElements)
+                IEnumerable<XElement> enclosureElements = result.Descendants().Elements("Enclosures").Elements("Enclosure");
+                foreach (XElement element in enclosureElements)
                 {
                     Enclosure enclosure = new Enclosure
                     {
@@ -475,7 +475,7 @@ namespace Torritix.Services.PHome.Connectors
 
                     // An empty entry, for example from a trailing '|', matches every version,
                     // because Contains("") is always true.
-                    var supportedIdracVersionString = supportedIdracVersionAppSetting.Split('|').ToList();
+                    var supportedIdracVersions = supportedIdracVersionAppSetting.Split('|').ToList();
 
                     foreach (var agent in agents)
                     {
@@ -485,7 +485,7 @@ namespace Torritix.Services.PHome.Connectors
                         if (agentId == "17")
                         {
                             var version = GetXmlElementValue(agent, "Name");
-                            if (!string.IsNullOrEmpty(version) && supportedIdracVersionString.Any(version.Contains))
+                            if (!string.IsNullOrEmpty(version) && supportedIdracVersions.Any(version.Contains))
                             {
                                 return true;
                             }
