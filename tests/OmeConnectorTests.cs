@@ -43,7 +43,7 @@ namespace Torritix.Services.PHome.Connectors.Tests
     }
 
     /// <summary>
-    /// The jobs through the shared connector, as the example uses it. The connector, the invoker and
+    /// Each lookup of the shared connector, as the example uses it. The connector, the invoker and
     /// the RestError file are shared state, so these tests run one at a time in this class.
     /// </summary>
     public class OmeConnectorTests : IClassFixture<ConsoleRestServiceFixture>, IDisposable
